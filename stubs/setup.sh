@@ -34,7 +34,8 @@ for host in api.cytenia.com app.cytenia.com $workspaces; do
   grep -q " $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 done
 
-pgrep -x Xvfb >/dev/null || (nohup Xvfb :99 -screen 0 1280x800x24 >/dev/null 2>&1 &)
+# Without -noreset, Xvfb resets when its last client leaves and refuses one that comes meanwhile.
+pgrep -x Xvfb >/dev/null || (nohup Xvfb :99 -screen 0 1280x800x24 -noreset >/dev/null 2>&1 &)
 
 dotnet build "$here/Server" -c Release -nologo -v q
 if pkill -f "Release/net10.0/Server.dll"; then sleep 2; fi
