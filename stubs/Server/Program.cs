@@ -135,7 +135,6 @@ app.MapGet("/v1/accounts/{id}/secrets", (HttpRequest request, string id) => Chec
         {
             ["id"] = id,
             ["bundle"] = "password",
-            ["deleted"] = false,
             ["changesJwe"] = new JsonObject { ["ciphertext"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(secret)) }
         });
     }

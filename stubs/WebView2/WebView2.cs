@@ -107,12 +107,10 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
     {
-        public string Uri { get; internal set; }
     }
 
     public class CoreWebView2ServerCertificateErrorDetectedEventArgs : EventArgs
     {
-        public string RequestUri { get; internal set; }
     }
 
     /// <summary>
@@ -144,7 +142,7 @@ namespace Microsoft.Web.WebView2.Core
         /// </summary>
         internal async Task Navigate(string uri)
         {
-            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs { Uri = uri });
+            NavigationStarting?.Invoke(this, new CoreWebView2NavigationStartingEventArgs());
             if (await Send(HttpMethod.Get, uri, null) == null)
             {
                 return;
@@ -192,7 +190,7 @@ namespace Microsoft.Web.WebView2.Core
                 {
                     if (inner is AuthenticationException)
                     {
-                        ServerCertificateErrorDetected?.Invoke(this, new CoreWebView2ServerCertificateErrorDetectedEventArgs { RequestUri = uri });
+                        ServerCertificateErrorDetected?.Invoke(this, new CoreWebView2ServerCertificateErrorDetectedEventArgs());
                         break;
                     }
                 }
