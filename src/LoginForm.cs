@@ -129,6 +129,7 @@ namespace Cytenia.SDK
             this.webView.ZoomFactor = 1D;
 
             this.Controls.Add(this.webView);
+            this.ResumeLayout(false);
         }
 
         private void LoginForm_Shown(object sender, EventArgs e)
@@ -143,19 +144,30 @@ namespace Cytenia.SDK
         /// </summary>
         private async void InitializeAsync()
         {
-            await webView.EnsureCoreWebView2Async();
-            webView.CoreWebView2.Settings.AreHostObjectsAllowed = false;
-            webView.CoreWebView2.Settings.IsWebMessageEnabled = false;
-            webView.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled = false;
-            webView.CoreWebView2.Settings.IsGeneralAutofillEnabled = false;
-            webView.CoreWebView2.Settings.IsPasswordAutosaveEnabled = false;
-            webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
-            webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
+            // An async void method throws past the constructor's catch, so a browser that fails
+            // to start (no runtime, for example) is reported here.
+            try
+            {
+                await webView.EnsureCoreWebView2Async();
+                webView.CoreWebView2.Settings.AreHostObjectsAllowed = false;
+                webView.CoreWebView2.Settings.IsWebMessageEnabled = false;
+                webView.CoreWebView2.Settings.AreDefaultScriptDialogsEnabled = false;
+                webView.CoreWebView2.Settings.IsGeneralAutofillEnabled = false;
+                webView.CoreWebView2.Settings.IsPasswordAutosaveEnabled = false;
+                webView.CoreWebView2.Settings.AreDevToolsEnabled = false;
+                webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
 
-            webView.CoreWebView2.WebResourceResponseReceived += CoreWebView2_WebResourceResponseReceived;
-            webView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
-            webView.CoreWebView2.FrameNavigationStarting += CoreWebView2_FrameNavigationStarting;
-            webView.CoreWebView2.ServerCertificateErrorDetected += CoreWebView2_ServerCertificateErrorDetected;
+                webView.CoreWebView2.WebResourceResponseReceived += CoreWebView2_WebResourceResponseReceived;
+                webView.CoreWebView2.NavigationStarting += CoreWebView2_NavigationStarting;
+                webView.CoreWebView2.FrameNavigationStarting += CoreWebView2_FrameNavigationStarting;
+                webView.CoreWebView2.ServerCertificateErrorDetected += CoreWebView2_ServerCertificateErrorDetected;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("An error ocurred when loading the login form.", "Error",
+                    MessageBoxButtons.OK, MessageBoxIcon.Error);
+                Logger.Instance.SaveLog(ex.Message, System.Diagnostics.EventLogEntryType.Error);
+            }
         }
 
         private void LoginForm_Resize(object sender, EventArgs e)
