@@ -69,9 +69,11 @@ namespace Cytenia.SDK.Models
                     var cipherText = Convert.FromBase64String(ChangesJwe.CipherText);
                     var jsonString = Encoding.UTF8.GetString(cipherText);
 
-                    JsonDocument document = JsonDocument.Parse(jsonString);
-                    JsonElement root = document.RootElement.GetProperty("password");
-                    return root.GetString();
+                    using (JsonDocument document = JsonDocument.Parse(jsonString))
+                    {
+                        JsonElement root = document.RootElement.GetProperty("password");
+                        return root.GetString();
+                    }
                 }
                 return null;
             }
