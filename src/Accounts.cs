@@ -46,8 +46,7 @@ namespace Cytenia.SDK
             };
             try
             {
-                string token;
-                if (IsValidToken(accountResponse, out token))
+                if (IsValidToken(accountResponse, out string token))
                 {
                     SetHttpClientHeaders(token);
                     // Asks for up to 30 results starting at index 1. The criteria is escaped, so
@@ -91,8 +90,7 @@ namespace Cytenia.SDK
 
             try
             {
-                string token;
-                if (IsValidToken(passwordResponse, out token))
+                if (IsValidToken(passwordResponse, out string token))
                 {
                     SetHttpClientHeaders(token);
 

@@ -34,9 +34,7 @@ namespace Cytenia.SDK.Models
         {
             get
             {
-                DateTime validTo = decodedToken.ValidTo;
-                validTo = validTo.ToLocalTime();
-                return validTo.Subtract(DateTime.Now);
+                return decodedToken.ValidTo.ToLocalTime().Subtract(DateTime.Now);
             }
         }        
     }
