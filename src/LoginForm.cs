@@ -106,8 +106,6 @@ namespace Cytenia.SDK
             this.SuspendLayout();
 
             this.components = new System.ComponentModel.Container();
-            this.AutoScaleMode = AutoScaleMode.Font;
-            ClientSize = new Size(1280, 720);
             Text = "Authentication";
 
             AutoScaleDimensions = new SizeF(6F, 13F);
